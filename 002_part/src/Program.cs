@@ -6,9 +6,12 @@
  * Info record on every call, and Data turns that into a dictionary and Text into a report.
  * Playtime loads its JSON file, adds each ended session through Record, and edits named counters;
  * counter edits stay in memory until Save or Record writes the file.
+ * Program starts the uninstaller or the launcher window, whose page's messages Program.Handle
+ * passes to these classes.
  */
 using System;
 using System.IO;
+using System.Diagnostics;
 using System.Collections.Generic;
 using System.Globalization;
 using System.Linq;
@@ -479,5 +482,130 @@ sealed class Playtime
             { "Sec", Convert.ToDouble(t["Sec"], CultureInfo.InvariantCulture) + ((t["Active"] is bool && (bool)t["Active"]) ? live : 0) },
             { "Created", t.ContainsKey("Created") ? t["Created"] : "" } }));
         return new Dictionary<string, object> { { "total", Total + live }, { "sessions", Sessions }, { "since", Since }, { "live", liveSec.HasValue }, { "saves", saves }, { "trackers", tr } };
+    }
+}
+
+/// <summary>
+/// Starts the uninstaller with --uninstall and the launcher window otherwise, and answers the
+/// page's messages; no WPF type is named here, so this part also runs where WPF does not.
+/// </summary>
+static class Program
+{
+    // The folder of the running "Mi Launcher.exe": the files that Updater replaces and the game.
+    public static string Base = Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location);
+    // The player's own data: the game's saves and play.log, and playtime.json.
+    public static string DataRoot = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "MiLauncher");
+    static readonly JavaScriptSerializer J = new JavaScriptSerializer();
+    static Playtime times;   // loaded once, on the first message that needs it
+
+    [STAThread]
+    static void Main(string[] args)
+    {
+        if (args.Contains("--uninstall")) Uninstall.Run();
+        else Launcher.Open();
+    }
+
+    static Playtime Times()
+    {
+        return times ?? (times = Playtime.Load(Path.Combine(DataRoot, "playtime.json")));
+    }
+
+    // Every reply is one JSON object whose "type" tells the page what it is.
+    static void Send(Action<string> post, string type, Dictionary<string, object> o)
+    {
+        o = o ?? new Dictionary<string, object> { { "state", "none" } };
+        o["type"] = type;
+        post(J.Serialize(o));
+    }
+
+    static void SendSummary(Action<string> post)
+    {
+        string log = Path.Combine(DataRoot, "play.log");
+        Send(post, "summary", new Dictionary<string, object> { { "data", Summary.Data(log) }, { "text", Summary.Text(log) } });
+    }
+
+    /// <summary>
+    /// Called with each message from the page, a JSON object such as {"cmd":"add","name":"Run 2"};
+    /// post sends one JSON reply back. Play and the runtimes work on in the background and post as
+    /// they go; any other failure is posted as an "error".
+    /// </summary>
+    public static void Handle(string message, Action<string> post)
+    {
+        try
+        {
+            var m = J.Deserialize<Dictionary<string, object>>(message);
+            Func<string, string> arg = k => m.ContainsKey(k) ? Convert.ToString(m[k], CultureInfo.InvariantCulture) : "";
+            Playtime p = Times();
+            string said = null;   // a counter's answer; "!" marks an error
+            switch (arg("cmd"))
+            {
+                case "check": Send(post, "update", Updater.Check()); break;
+                case "install":
+                    string err = Updater.Install();
+                    Send(post, "update", new Dictionary<string, object> { { "state", err == null ? "installed" : "error" }, { "error", err } });
+                    break;
+                case "runtimes":
+                    Task.Run(() =>
+                    {
+                        try
+                        {
+                            Runtimes.Install(Base, l => Send(post, "runtimes", new Dictionary<string, object> { { "log", l } }),
+                                (d, n) => Send(post, "runtimes", new Dictionary<string, object> { { "done", d }, { "total", n } }));
+                        }
+                        catch (Exception e) { Send(post, "runtimes", new Dictionary<string, object> { { "error", e.Message } }); }
+                    });
+                    break;
+                case "play":
+                    Directory.CreateDirectory(DataRoot);
+                    var game = Process.Start(new ProcessStartInfo(Path.Combine(Base, "vodka.exe"))
+                        { WorkingDirectory = DataRoot, UseShellExecute = false });
+                    DateTime start = DateTime.Now;
+                    Task.Run(() =>
+                    {
+                        while (!game.WaitForExit(1000)) Send(post, "playtime", p.ToMessage((DateTime.Now - start).TotalSeconds));
+                        p.Record(start, DateTime.Now, Path.Combine(DataRoot, "saves"));
+                        Send(post, "playtime", p.ToMessage(null));
+                        SendSummary(post);
+                    });
+                    break;
+                case "summary": SendSummary(post); break;
+                case "playtime": Send(post, "playtime", p.ToMessage(null)); break;
+                case "add": said = p.AddTracker(arg("name")); break;
+                case "use": said = p.UseTracker(arg("id")); break;
+                case "rename": said = p.RenameTracker(arg("id"), arg("name")); break;
+                case "reset": said = p.ResetTracker(arg("id")); break;
+                case "delete": said = p.DeleteTracker(arg("id")); break;
+                case "adjust": said = p.AdjustTracker(arg("id"), double.Parse(arg("hours"), CultureInfo.InvariantCulture)); break;
+                case "uninstall":
+                    // The uninstaller removes this folder, so the launcher must not stay open.
+                    Process.Start(Path.Combine(Base, "Mi Launcher.exe"), "--uninstall");
+                    Environment.Exit(0);
+                    break;
+            }
+            if (said == null) return;
+            if (!said.StartsWith("!")) p.Save();
+            Send(post, "counter", new Dictionary<string, object> { { "text", said } });
+            Send(post, "playtime", p.ToMessage(null));
+        }
+        catch (Exception e) { Send(post, "error", new Dictionary<string, object> { { "text", e.Message } }); }
+    }
+}
+
+/// <summary>
+/// The launcher window: a WebView2 showing web/index.html, whose messages go to Program.Handle.
+/// Kept apart from Program because WPF exists only on Windows.
+/// </summary>
+static class Launcher
+{
+    public static void Open()
+    {
+        Updater.CleanUp();
+        var web = new WebView2();
+        var window = new Window { Title = "Mi Launcher", Width = 960, Height = 640, Content = web };
+        web.CoreWebView2InitializationCompleted += (s, e) =>
+            web.CoreWebView2.WebMessageReceived += (s2, m) => Program.Handle(m.WebMessageAsJson,
+                json => window.Dispatcher.BeginInvoke(new Action(() => web.CoreWebView2.PostWebMessageAsJson(json))));
+        web.Source = new Uri(Path.Combine(Program.Base, "web", "index.html"));
+        new Application().Run(window);
     }
 }
