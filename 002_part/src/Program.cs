@@ -602,9 +602,12 @@ static class Launcher
         Updater.CleanUp();
         var web = new WebView2();
         var window = new Window { Title = "Mi Launcher", Width = 960, Height = 640, Content = web };
-        web.CoreWebView2InitializationCompleted += (s, e) =>
-            web.CoreWebView2.WebMessageReceived += (s2, m) => Program.Handle(m.WebMessageAsJson,
-                json => window.Dispatcher.BeginInvoke(new Action(() => web.CoreWebView2.PostWebMessageAsJson(json))));
+        // Messages are handled off the UI thread, so a slow update site does not freeze the window.
+        web.CoreWebView2InitializationCompleted += (s, e) => web.CoreWebView2.WebMessageReceived += (s2, m) =>
+        {
+            string message = m.WebMessageAsJson;
+            Task.Run(() => Program.Handle(message, json => window.Dispatcher.BeginInvoke(new Action(() => web.CoreWebView2.PostWebMessageAsJson(json)))));
+        };
         web.Source = new Uri(Path.Combine(Program.Base, "web", "index.html"));
         new Application().Run(window);
     }
