@@ -4,6 +4,7 @@ using System;
 using System.Collections;
 using System.Collections.Generic;
 using System.Diagnostics;
+using System.Globalization;
 using System.IO;
 using System.IO.Compression;
 using System.Linq;
@@ -48,9 +49,9 @@ public class LauncherTests
         Environment.SetEnvironmentVariable("MIL_UPDATE_URL", SiteUrl + "update.json");
     }
 
-    static string Temp()
+    static string Temp(string root = null)
     {
-        string d = Path.Combine(Path.GetTempPath(), "mil-test-" + Guid.NewGuid().ToString("N"));
+        string d = Path.Combine(root ?? Path.GetTempPath(), "mil-test-" + Guid.NewGuid().ToString("N"));
         Directory.CreateDirectory(d);
         return d;
     }
@@ -79,9 +80,9 @@ public class LauncherTests
         return ((ArrayList)playtime[list]).Cast<Dictionary<string, object>>().FirstOrDefault(x => (string)x[key] == value);
     }
 
-    static string InstallFolder()
+    static string InstallFolder(string root = null)
     {
-        string b = Program.Base = Temp();
+        string b = Program.Base = Temp(root);
         File.WriteAllText(Path.Combine(b, "Mi Launcher.exe"), "old exe");
         Directory.CreateDirectory(Path.Combine(b, "web"));
         File.WriteAllText(Path.Combine(b, "web", "index.html"), "old page");
@@ -110,13 +111,15 @@ public class LauncherTests
         return Process.Start(psi);
     }
 
-    // Answers each message box in turn with Enter, its default button; then the uninstaller must end.
-    static void Enter(Process uninstaller, int boxes)
+    // Answers each message box in turn with Enter, its default button, after running whileLastOpen
+    // before the last one; then the uninstaller must end.
+    static void Enter(Process uninstaller, int boxes, Action whileLastOpen = null)
     {
         for (int i = 0; i < boxes; i++)
         {
             Process.Start("sh", "-c 'timeout 20 xdotool search --sync --onlyvisible --name \"Uninstall Mi Launcher\" >/dev/null'").WaitForExit();
             Thread.Sleep(1500);
+            if (i == boxes - 1) whileLastOpen?.Invoke();
             Process.Start("xdotool", "key Return").WaitForExit();
         }
         bool ended = uninstaller.WaitForExit(20000);
@@ -139,7 +142,7 @@ public class LauncherTests
     [Fact]
     public void UpdateIsOfferedInstalledAndCleanedUp()
     {
-        string b = InstallFolder();
+        string b = InstallFolder("/dev/shm");   // another drive than the temp folder
         Offer("1.4.0", null, "Mi Launcher.exe", "web/index.html");
         var offer = Ask(new { cmd = "check" }).Single();
         Assert.Equal("available", offer["state"]);
@@ -283,8 +286,12 @@ public class LauncherTests
         p.Record(start, start.AddSeconds(4.9), saves);
         Assert.Equal(0, p.Sessions);
         p.Record(start, start.AddMinutes(30), saves);
-        p.Record(start, start.AddMinutes(10), saves);
+        CultureInfo culture = Thread.CurrentThread.CurrentCulture;
+        Thread.CurrentThread.CurrentCulture = new CultureInfo("de-DE");   // dates as 24.12.2026
+        try { p.Record(start, start.AddMinutes(10), saves); }
+        finally { Thread.CurrentThread.CurrentCulture = culture; }
         var q = Playtime.Load(file);
+        Assert.Single((List<object>)q.ToMessage(null)["saves"]);
         Assert.Equal(2400, q.Total);
         Assert.Equal(2, q.Sessions);
         Assert.Equal(new[] { "SARC01" }, q.Saves.Keys);
@@ -319,7 +326,9 @@ public class LauncherTests
         string dir = Temp(), data = Temp(), exe = Path.Combine(dir, "Mi Launcher.exe");
         File.Copy(Path.Combine(Here, "Mi Launcher.exe"), exe);
         Directory.CreateDirectory(Path.Combine(data, "MiLauncher", "saves"));
-        Enter(Uninstaller(exe, data), 3);   // remove it: Yes; delete the saves: No; removed: OK
+        bool kept = false;   // while "removed" is open the running uninstaller holds its folder
+        Enter(Uninstaller(exe, data), 3, () => { Thread.Sleep(3000); kept = File.Exists(exe); });   // remove it: Yes; delete the saves: No; removed: OK
+        Assert.True(kept, "the folder went while the uninstaller still ran");
         for (int i = 0; i < 50 && Directory.Exists(dir); i++) Thread.Sleep(100);
         Assert.False(Directory.Exists(dir));
         Assert.True(Directory.Exists(Path.Combine(data, "MiLauncher", "saves")));

@@ -55,17 +55,17 @@ static class Uninstall {
             try { Directory.Delete(Program.DataRoot, true); } catch {}
         }
 
+        MessageBox.Show("Mi Launcher removed." + (saves ? "" : "\nSaves and cache kept in " + Program.DataRoot + "."),
+                        "Uninstall Mi Launcher");
+
         ProcessStartInfo psi = new ProcessStartInfo();
         psi.FileName        = Path.Combine(Environment.SystemDirectory, "cmd.exe");
-        // The folder holding this running executable is removed by a separate cmd.exe that waits
-        // two seconds first; /d skips AutoRun commands, and /s /q removes the whole tree without
-        // prompting.
+        // The folder holding this running executable is removed by a separate cmd.exe, started as
+        // this one ends, that waits two seconds first; /d skips AutoRun commands, and /s /q removes
+        // the whole tree without prompting.
         psi.Arguments       = "/d /c timeout /t 2 /nobreak >nul & rmdir /s /q \"" + INSTALL_DIR + "\"";
         psi.CreateNoWindow  = true;
         psi.UseShellExecute = false;
         Process.Start(psi);
-
-        MessageBox.Show("Mi Launcher removed." + (saves ? "" : "\nSaves and cache kept in " + Program.DataRoot + "."),
-                        "Uninstall Mi Launcher");
     }
 }

@@ -156,7 +156,11 @@ static class Updater
             // A plain copy without overwrite works here only because the old executable was
             // already renamed away in the step above.
             File.Copy(Path.Combine(tmp, "Mi Launcher.exe"), Path.Combine(b, "Mi Launcher.exe"));
-            Directory.Move(Path.Combine(tmp, "web"), Path.Combine(b, "web"));
+            // Copied, not moved: the temp folder may be on another drive.
+            foreach (string d in Directory.GetDirectories(tmp, "*", SearchOption.AllDirectories))
+                Directory.CreateDirectory(Path.Combine(b, d.Substring(tmp.Length + 1)));
+            foreach (string f in Directory.GetFiles(Path.Combine(tmp, "web"), "*", SearchOption.AllDirectories))
+                File.Copy(f, Path.Combine(b, f.Substring(tmp.Length + 1)));
             return null;
         }
         catch (Exception e)   // put the old files back
@@ -243,9 +247,9 @@ static class Summary
             // frames do not pull the average down.
             if (fm.Success && int.Parse(fm.Groups[2].Value) > 1000 && line.Length >= 16)   // playing, not intro
             {
-                // Characters 11 to 15 of the timestamp are the hh:mm after the 'T'; the keys are
-                // sorted by ordinal comparison, which puts zero-padded times in clock order.
-                string key = line.Substring(11, 5);   // hh:mm groups the fps per minute
+                // The first 16 characters of the timestamp are the date and the hh:mm after the 'T';
+                // the keys are sorted by ordinal comparison, which puts zero-padded times in order.
+                string key = line.Substring(0, 16);   // date and hh:mm group the fps per minute
                 if (!perMinute.TryGetValue(key, out List<double> bucket)) perMinute[key] = bucket = new List<double>();
                 bucket.Add(double.Parse(fm.Groups[1].Value, CultureInfo.InvariantCulture));
             }
@@ -404,7 +408,7 @@ sealed class Playtime
         catch { }
         // For example, a 30-minute session adds 1800 s to Total, to the chosen save and to each
         // active counter.
-        if (best != null) { Saves.TryGetValue(best, out double s); Saves[best] = s + sec; SaveSeen[best] = end.ToString("dd/MM HH:mm"); }
+        if (best != null) { Saves.TryGetValue(best, out double s); Saves[best] = s + sec; SaveSeen[best] = end.ToString("dd/MM HH:mm", CultureInfo.InvariantCulture); }
         foreach (var x in Trackers)   // the counter(s) the player chose for this session
             if (x["Active"] is bool && (bool)x["Active"]) x["Sec"] = Convert.ToDouble(x["Sec"], CultureInfo.InvariantCulture) + sec;
         Save();
