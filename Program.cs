@@ -16,14 +16,9 @@ using System.Collections.Generic;
 using System.Globalization;
 using System.Linq;
 using System.Reflection;
-using System.Runtime.InteropServices;
-using System.Runtime.CompilerServices;
 using System.Threading;
 using System.Threading.Tasks;
 using System.Windows;
-using System.Windows.Input;
-using System.Windows.Controls;
-using System.Windows.Interop;
 using System.Text;
 using System.Text.RegularExpressions;
 using System.Net;
@@ -31,9 +26,7 @@ using System.Security.Cryptography;
 using System.Collections;
 using System.Web.Script.Serialization;
 using System.IO.Compression;
-using Microsoft.Web.WebView2.Core;
 using Microsoft.Web.WebView2.Wpf;
-using LR = Microsoft.Win32.Registry;
 
 /// <summary>
 /// Checks for a newer launcher and installs it; Check must run first because Install works only
