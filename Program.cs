@@ -117,7 +117,7 @@ static class Updater
                     if (n.Contains("..") || !(n == "Mi Launcher.exe" || n.StartsWith("web/")))
                         return "The update package is not valid.";
                 }
-                ZipFileExtensions.ExtractToDirectory(z, tmp);
+                z.ExtractToDirectory(tmp);
             }
             // Checking the names alone does not prove the package is complete, so both the
             // executable and the web folder must exist after extraction.
@@ -225,7 +225,7 @@ static class Summary
         // see plain text.
         var ansi = new Regex(@"\x1b\[[0-9;]*m");
         var fpsLine = new Regex(@"larp_gpu::host: ([\d.]+) fps, .* (\d+) draws/frame");
-        var cacheLine = new Regex(@"card_mb=(\d+) budget_mb=(\d+)");
+        var vramLine = new Regex(@"card_mb=(\d+) budget_mb=(\d+)");
         var starts = new Regex(@"^\d{4}-\d\d-\d\dT");
         foreach (string raw in lines)
         {
@@ -246,7 +246,7 @@ static class Summary
                 if (!perMinute.TryGetValue(key, out List<double> bucket)) perMinute[key] = bucket = new List<double>();
                 bucket.Add(double.Parse(fm.Groups[1].Value, CultureInfo.InvariantCulture));
             }
-            var cm = cacheLine.Match(line);
+            var cm = vramLine.Match(line);
             if (cm.Success)
             {
                 int used = int.Parse(cm.Groups[1].Value);
@@ -473,8 +473,8 @@ sealed class Playtime
         // Saves are ordered newest first by their "dd/MM HH:mm" stamp, which ParseExact fills in
         // with the current year; slots with no stamp sort last.
         var saves = new List<object>(Saves.OrderByDescending(kv => SaveSeen.ContainsKey(kv.Key) ? DateTime.ParseExact(SaveSeen[kv.Key], "dd/MM HH:mm", CultureInfo.InvariantCulture) : DateTime.MinValue)
-            .Select(kv => (object)new Dictionary<string, object> { { "Slot", kv.Key }, { "Sec", kv.Value }, { "Last", SaveSeen.ContainsKey(kv.Key) ? SaveSeen[kv.Key] : "" } }));
-        var tr = new List<object>(Trackers.Select(t => (object)new Dictionary<string, object> {
+            .Select(kv => new Dictionary<string, object> { { "Slot", kv.Key }, { "Sec", kv.Value }, { "Last", SaveSeen.ContainsKey(kv.Key) ? SaveSeen[kv.Key] : "" } }));
+        var tr = new List<object>(Trackers.Select(t => new Dictionary<string, object> {
             { "Id", t["Id"] }, { "Name", t["Name"] }, { "Active", t["Active"] is bool && (bool)t["Active"] },
             { "Sec", Convert.ToDouble(t["Sec"], CultureInfo.InvariantCulture) + ((t["Active"] is bool && (bool)t["Active"]) ? live : 0) },
             { "Created", t.ContainsKey("Created") ? t["Created"] : "" } }));
