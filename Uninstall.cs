@@ -16,10 +16,10 @@ using Microsoft.Win32;
 // whether the save files go too.
 static class Uninstall {
     public static void Run() {
-        string INSTALL_DIR = Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location);
+        string installDir = Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location);
         // The executable's presence is the only test that this is an install folder, and it
         // matters: the final rmdir removes whatever folder this assembly was started from.
-        if (!File.Exists(Path.Combine(INSTALL_DIR, "Mi Launcher.exe")))
+        if (!File.Exists(Path.Combine(installDir, "Mi Launcher.exe")))
         { MessageBox.Show("This is not an installed Mi Launcher folder.", "Uninstall Mi Launcher"); return; }
         if (Process.GetProcessesByName("vodka").Length > 0) {
             MessageBox.Show("The game is running: close it first.", "Uninstall Mi Launcher",
@@ -63,7 +63,7 @@ static class Uninstall {
         // The folder holding this running executable is removed by a separate cmd.exe, started as
         // this one ends, that waits two seconds first; /d skips AutoRun commands, and /s /q removes
         // the whole tree without prompting.
-        psi.Arguments       = "/d /c timeout /t 2 /nobreak >nul & rmdir /s /q \"" + INSTALL_DIR + "\"";
+        psi.Arguments       = "/d /c timeout /t 2 /nobreak >nul & rmdir /s /q \"" + installDir + "\"";
         psi.CreateNoWindow  = true;
         psi.UseShellExecute = false;
         Process.Start(psi);
